@@ -36,3 +36,30 @@ using System;using System.Collections.Generic;namespace P6ScheduleDoctor.Core.Mo
         public double RemainingCost { get; set; }
     }
 }
+
+namespace P6ScheduleDoctor.Core.Models
+{
+    /// <summary>
+    /// Maps to the RSRC table in XER files: a labor, equipment or material resource.
+    /// </summary>
+    public class XerResource
+    {
+        /// <summary>Resource ID.</summary>
+        public int ResourceId { get; set; }
+
+        /// <summary>Resource short name/code.</summary>
+        public string ResourceShortName { get; set; } = string.Empty;
+
+        /// <summary>Resource name.</summary>
+        public string ResourceName { get; set; } = string.Empty;
+
+        /// <summary>Resource type: RT_Labor, RT_Equip, RT_Mat.</summary>
+        public string ResourceType { get; set; } = string.Empty;
+
+        /// <summary>Maximum units per hour.</summary>
+        public double? MaxQuantityPerHour { get; set; }
+
+        /// <summary>Cost and quantity link flag (Y/N).</summary>
+        public string CostQuantityLinkFlag { get; set; } = string.Empty;
+    }
+}

@@ -243,7 +243,7 @@ public class ExcelReportGenerator
             ws.Cell(row, 14).Value = act.OriginalDurationDays;
             ws.Cell(row, 15).Value = act.RemainingDurationDays;
             ws.Cell(row, 16).Value = act.TotalFloatDays;
-            ws.Cell(row, 17).Value = act.FreeFloat / 8.0;
+            ws.Cell(row, 17).Value = act.FreeFloatDays;
             ws.Cell(row, 18).Value = act.PrimaryConstraintType;
 
             ws.Cell(row, 19).Value = act.BudgetCost;
