@@ -78,7 +78,7 @@ internal static class TestXer
     }
 
     /// <summary>A schedule that fails every health check family.</summary>
-    public static string Dirty()
+    public static string Dirty(string shortName = "TEST-PRJ")
     {
         var tasks = Table("TASK", TaskFields,
             Task(1, "A1"),
@@ -86,12 +86,12 @@ internal static class TestXer
             Task(3, "A3", remain: 400, totalFloat: 400),
             Task(4, "A4", constraint: "CS_MSO", totalFloat: -8),
             Task(5, "A4", "TK_Active", actStart: "2026-04-01 08:00", pct: 10),
-            Task(6, "A6", earlyEnd: "2026-02-01 17:00", baselineStart: "", baselineEnd: ""));
+            Task(6, "A6", calendar: 2, freeFloat: 40, earlyEnd: "2026-02-01 17:00", baselineStart: "", baselineEnd: ""));
         var rels = Rels(Rel(1, 1, 2, lagHours: 16), Rel(2, 2, 3, "PR_SS"), Rel(3, 3, 4, lagHours: -8),
             Rel(4, 4, 5), Rel(5, 5, 6), Rel(6, 5, 6));
         var pobs = Table("PROJPCAT", "proj_id|proj_catg_type_id|proj_catg_id", Enumerable.Range(1, 51).Select(i => $"1|1|{i}"));
         var risks = Table("RISKTYPE", "risk_type_id|risk_type", Enumerable.Range(1, 31).Select(i => $"{i}|Risk type {i}")) +
             Table("RISK", "risk_id|proj_id|risk_type_id|risk_name", "1|1|1|Late delivery");
-        return Header() + tasks + rels + pobs + risks;
+        return Header(shortName) + tasks + rels + pobs + risks;
     }
 }
