@@ -175,6 +175,8 @@ namespace QuestPDF.Fluent
         private void RenderText(TextDescriptor text, Paragraph paragraph, ParagraphAlignment? align)
         {
             paragraph.Format.Alignment = align ?? (_page.RightToLeft ? ParagraphAlignment.Right : ParagraphAlignment.Left);
+            // An empty line is as high as the text style given to it
+            paragraph.Format.Font.Size = Unit.FromPoint(text.Spans.Select(s => s.Style.Over(_page.TextStyle).Size ?? 12).DefaultIfEmpty(12).Max());
             foreach (var span in text.Spans)
             {
                 var style = span.Style.Over(_page.TextStyle);
