@@ -89,6 +89,8 @@ public class ReportTests
             var text = string.Concat(pdf.GetPages().Select(p => p.Text)).Replace(" ", "");
             Assert.True(pdf.NumberOfPages >= 2);
             Assert.Contains(Lang.Get("health.hc001.name").Replace(" ", ""), text);
+            // Open ends are ManualOnly, which the PDF reads as ManualReview
+            Assert.Contains(Lang.Get("autofix.manual").Replace(" ", ""), text);
             Assert.Contains($"{Lang.Get("report.page")}2{Lang.Get("report.of")}{pdf.NumberOfPages}", text);
             // Spaces leave the project part; the type code comes from "Building" in the project name
             Assert.Matches($"^ScheduleDoctor_R&D<Lab>_{lang}_BLD_\\d{{8}}_\\d{{4}}\\.pdf$", Path.GetFileName(path));
