@@ -23,6 +23,22 @@ public class LicenseTests
     }
 
     [Fact]
+    public void DefaultDataDir_IsTheUsersOwn_WhenTheLocalDataFolderDoesNotExistYet()
+    {
+        var dataHome = Path.Combine(Path.GetTempPath(), "p6sd-xdg", Guid.NewGuid().ToString("N"));
+        var saved = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
+        try
+        {
+            Assert.Equal(Path.Combine(dataHome, "P6ScheduleDoctor"), new LicenseManager().DataDir);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", saved);
+        }
+    }
+
+    [Fact]
     public void TamperedTrial_IsRefused()
     {
         var manager = InTempDir();

@@ -8,7 +8,7 @@ public static class AppLogger
 {
     private static readonly object Sync = new();
     private static readonly string LogPath = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "P6ScheduleDoctor", "app.log");
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "P6ScheduleDoctor", "app.log");
 
     public static void Info(string message) => Write("INFO", message);
 

@@ -37,7 +37,7 @@ public class LicenseManager
     /// <summary>
     /// Data directory: %LOCALAPPDATA%\P6ScheduleDoctor\
     /// </summary>
-    public string DataDir { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "P6ScheduleDoctor");
+    public string DataDir { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "P6ScheduleDoctor");
 
     /// <summary>
     /// Check current license status. Used by every tool at startup.
