@@ -13,7 +13,8 @@ public class ParserTests
     [Fact]
     public void Parse_ReadsTablesTypedRowsAndCalendarHours()
     {
-        var xer = Parse(Header() + Table("TASK", TaskFields, Task(1, "A1", calendar: 2, totalFloat: 40, freeFloat: 20), Task(2, "A2"))
+        var xer = Parse(Header() + Table("TASK", TaskFields + "|restart_date|reend_date",
+                Task(1, "A1", calendar: 2, totalFloat: 40, freeFloat: 20) + "|2026-03-10 08:00|2026-04-10 17:00", Task(2, "A2") + "||")
             + Rels(Rel(7, 1, 2, lagHours: 24)) + Rels(Rel(8, 2, 1, lagHours: 20)));
 
         Assert.Equal(new[] { "PROJECT", "CALENDAR", "TASK", "TASKPRED" }, xer.RawTables.Keys);
@@ -23,6 +24,9 @@ public class ParserTests
         Assert.Equal(10, a1.HoursPerDay);
         Assert.Equal(4, a1.TotalFloatDays);
         Assert.Equal(8, xer.Activities[1].HoursPerDay);
+        // Baseline from the target dates, not the remaining ones; header fields in their standard places
+        Assert.Equal((new DateTime(2026, 3, 2, 8, 0, 0), new DateTime(2026, 3, 31, 17, 0, 0)), (a1.BaselineStartDate, a1.BaselineFinishDate));
+        Assert.Equal(("db", "USD"), (xer.DatabaseVersion, xer.CurrencyName));
         // Lag days in the successor's calendar: 24 h on 8 h/day, 20 h on 10 h/day
         Assert.Equal(new[] { 3.0, 2.0 }, xer.Relationships.Select(r => r.LagDays));
     }
@@ -30,7 +34,9 @@ public class ParserTests
     [Fact]
     public void Parse_Windows1252FileKeepsAccentsAndWarns()
     {
-        var content = Header() + Table("TASK", TaskFields, Task(1, "A1").Replace("Activity A1", "Bétonnage façade"));
+        // Over 8 KB of ASCII before the first accent
+        var lead = Table("RISKTYPE", "risk_type_id|risk_type", Enumerable.Range(1, 500).Select(i => $"{i}|Risk type {i}"));
+        var content = Header() + lead + Table("TASK", TaskFields, Task(1, "A1").Replace("Activity A1", "Bétonnage façade"));
         var path = Path.Combine(NewFolder(), "west.xer");
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
         File.WriteAllBytes(path, Encoding.GetEncoding(1252).GetBytes(content));

@@ -20,10 +20,10 @@ internal static class TestXer
     public static string Table(string name, string fields, params string[] rows) => Table(name, fields, rows.AsEnumerable());
 
     /// <summary>Project 1 (data date as given), an 8 h/day calendar 1 and a 10 h/day calendar 2.</summary>
-    public static string Header(string shortName = "TEST-PRJ", string dataDate = "2026-03-02 08:00") =>
-        "ERMHDR\t19.12\t2026-03-02\tProject\tplanner\tdb\tProject Management\tUSD\n" +
-        Table("PROJECT", "proj_id|proj_short_name|proj_long_name|clndr_id|plan_start_date|last_recalc_date",
-            $"1|{shortName}|Test Office Building|1|2026-02-02 08:00|{dataDate}") +
+    public static string Header(string shortName = "TEST-PRJ", string dataDate = "2026-03-02 08:00", string criticalFloat = "") =>
+        "ERMHDR\t19.12\t2026-03-02\tProject\tplanner\tSite Planner\tdb\tProject Management\tUSD\n" +
+        Table("PROJECT", "proj_id|proj_short_name|proj_long_name|clndr_id|plan_start_date|last_recalc_date|critical_float_val",
+            $"1|{shortName}|Test Office Building|1|2026-02-02 08:00|{dataDate}|{criticalFloat}") +
         Table("CALENDAR", "clndr_id|clndr_name|clndr_type|day_hr_cnt|week_hr_cnt",
             "1|Standard 5x8|CA_Base|8|40", "2|Site 5x10|CA_Project|10|50");
 

@@ -52,7 +52,7 @@ using System.IO;using System.Linq;namespace P6ScheduleDoctor.Core.Models
         /// <summary>Username who exported the XER from P6.</summary>
         public string ExportUser { get; set; } = string.Empty;
 
-        /// <summary>Database version (e.g., "23.0").</summary>
+        /// <summary>Database the XER was exported from, as named in the ERMHDR record (e.g., "dbxDatabaseNoName").</summary>
         public string DatabaseVersion { get; set; } = string.Empty;
 
         /// <summary>Currency name for cost fields.</summary>

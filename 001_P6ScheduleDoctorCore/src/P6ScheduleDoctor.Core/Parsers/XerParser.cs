@@ -131,8 +131,9 @@ public class XerParser
         if (parts.Length >= 2) xerFile.ExportVersion = parts[1].Trim();
         if (parts.Length >= 3) xerFile.ExportDate = TryParseDate(parts[2].Trim());
         if (parts.Length >= 5) xerFile.ExportUser = parts[4].Trim();
-        if (parts.Length >= 6) xerFile.DatabaseVersion = parts[5].Trim();
-        if (parts.Length >= 7) xerFile.CurrencyName = parts[6].Trim();
+        // parts[5] is the user's full name, parts[7] the module
+        if (parts.Length >= 7) xerFile.DatabaseVersion = parts[6].Trim();
+        if (parts.Length >= 9) xerFile.CurrencyName = parts[8].Trim();
     }
 
     private void MapProjects(XerFile x)
@@ -199,8 +200,8 @@ public class XerParser
                 LateFinishDate = GetDate(r, "late_end_date"),
                 ActualStartDate = GetDate(r, "act_start_date"),
                 ActualFinishDate = GetDate(r, "act_end_date"),
-                BaselineStartDate = GetDate(r, "restart_date", "target_start_date"),
-                BaselineFinishDate = GetDate(r, "reend_date", "target_end_date"),
+                BaselineStartDate = GetDate(r, "target_start_date"),
+                BaselineFinishDate = GetDate(r, "target_end_date"),
                 TargetStartDate = GetDate(r, "target_start_date"),
                 TargetFinishDate = GetDate(r, "target_end_date"),
                 SuspendDate = GetDate(r, "suspend_date"),
@@ -489,7 +490,11 @@ public class XerParser
             var sampleBytes = new byte[Math.Min(8192, new FileInfo(filePath).Length)];
             using (var fs = File.OpenRead(filePath))
             {
-                fs.Read(sampleBytes, 0, sampleBytes.Length);
+                // Sample from the first non-ASCII byte: an ASCII lead (header, early tables) reads alike in UTF-8, 1252 and 1256
+                int b;
+                while ((b = fs.ReadByte()) >= 0 && b <= 0x7F) { }
+                fs.Position = b < 0 ? 0 : fs.Position - 1;
+                Array.Resize(ref sampleBytes, fs.Read(sampleBytes, 0, sampleBytes.Length));
             }
 
             // Check if valid UTF-8 (P6 might export as UTF-8)
