@@ -249,10 +249,12 @@ public class AutoFixTests
     [Fact]
     public void Apply_WritesARepairedFileWithBackupHashAndChangelog()
     {
-        var input = Write(Dirty());
+        // Calendar 3 serves a resource and has calendar 4 as its base; calendar 5 serves nothing
+        var input = Write(Dirty() + Table("CALENDAR", "clndr_id|clndr_name|clndr_type|base_clndr_id", "3|Crew|CA_Rsrc|4", "4|Global|CA_Base|", "5|Spare|CA_Base|")
+            + Table("RSRC", "rsrc_id|rsrc_name|clndr_id", "1|Crew|3"));
         var output = Path.Combine(Path.GetDirectoryName(input)!, "repaired.xer");
 
-        var report = new AutoFixEngine().Apply(input, output);
+        var report = new AutoFixEngine().Apply(input, output, new AutoFixOptions { RemoveUnusedCalendars = true });
         var repaired = new XerParser().Parse(output);
 
         Assert.True(File.Exists(input + ".backup"));
@@ -263,6 +265,7 @@ public class AutoFixTests
         Assert.Null(repaired.Activities.Single(a => a.TaskId == 5).ActualStartDate);
         Assert.False(repaired.RawTables.ContainsKey("PROJPCAT"));
         Assert.Equal(new[] { 1 }, repaired.RiskTypes.Select(r => r.RiskTypeId));
+        Assert.Equal(new[] { 1, 2, 3, 4 }, repaired.Calendars.Select(c => c.CalendarId));
         Assert.Contains(report.Details, d => d.Category == FixCategory.NegativeLags && d.OldValue == "-8" && d.NewValue == "0");
         Assert.Contains(report.Details, d => d.Category == FixCategory.DuplicateRelationships && d.RecordId == "6");
         Assert.True(report.PostFixHealthScore > report.PreFixHealthScore);

@@ -102,6 +102,9 @@ public class AutoFixEngine
       var usedCalIds = new HashSet<int>(xer.Activities.Where(a => a.CalendarId.HasValue).Select(a => a.CalendarId!.Value));
       foreach (var p in xer.Projects)
         if (p.DefaultCalendarId.HasValue) usedCalIds.Add(p.DefaultCalendarId.Value);
+      // Resource calendars and the base calendars of others are in use too
+      usedCalIds.UnionWith(xer.Resources.Where(r => r.CalendarId.HasValue).Select(r => r.CalendarId!.Value));
+      usedCalIds.UnionWith(xer.Calendars.Where(c => c.BaseCalendarId.HasValue).Select(c => c.BaseCalendarId!.Value));
       var unusedCals = xer.Calendars.Where(c => !usedCalIds.Contains(c.CalendarId)).ToList();
       if (unusedCals.Count > 0)
       {
@@ -240,6 +243,9 @@ public class AutoFixEngine
       var usedCalIds = new HashSet<int>(parsedXer.Activities.Where(a => a.CalendarId.HasValue).Select(a => a.CalendarId!.Value));
       foreach (var p in parsedXer.Projects)
         if (p.DefaultCalendarId.HasValue) usedCalIds.Add(p.DefaultCalendarId.Value);
+      // Resource calendars and the base calendars of others are in use too
+      usedCalIds.UnionWith(parsedXer.Resources.Where(r => r.CalendarId.HasValue).Select(r => r.CalendarId!.Value));
+      usedCalIds.UnionWith(parsedXer.Calendars.Where(c => c.BaseCalendarId.HasValue).Select(c => c.BaseCalendarId!.Value));
       var unusedCalIds = parsedXer.Calendars.Where(c => !usedCalIds.Contains(c.CalendarId))
         .Select(c => c.CalendarId.ToString())
         .ToHashSet();

@@ -11,6 +11,9 @@ using System;using System.Collections.Generic;namespace P6ScheduleDoctor.Core.Mo
         /// <summary>Project ID this calendar belongs to, or 0 for global calendars.</summary>
         public int? ProjectId { get; set; }
 
+        /// <summary>Base calendar this calendar is derived from, if any.</summary>
+        public int? BaseCalendarId { get; set; }
+
         /// <summary>Calendar name.</summary>
         public string CalendarName { get; set; } = string.Empty;
 

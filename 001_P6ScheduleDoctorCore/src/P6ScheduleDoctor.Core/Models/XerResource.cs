@@ -56,6 +56,9 @@ namespace P6ScheduleDoctor.Core.Models
         /// <summary>Resource type: RT_Labor, RT_Equip, RT_Mat.</summary>
         public string ResourceType { get; set; } = string.Empty;
 
+        /// <summary>Calendar this resource works to, if any.</summary>
+        public int? CalendarId { get; set; }
+
         /// <summary>Maximum units per hour.</summary>
         public double? MaxQuantityPerHour { get; set; }
 

@@ -170,6 +170,7 @@ public class XerParser
                 CalendarName = GetStr(r, "clndr_name"),
                 CalendarType = GetStr(r, "clndr_type"),
                 ProjectId = GetNullableInt(r, "proj_id"),
+                BaseCalendarId = GetNullableInt(r, "base_clndr_id"),
                 HoursPerDay = GetNullableDouble(r, "day_hr_cnt"),
                 HoursPerWeek = GetNullableDouble(r, "week_hr_cnt"),
                 HoursPerMonth = GetNullableDouble(r, "month_hr_cnt"),
@@ -271,6 +272,7 @@ public class XerParser
                 ResourceShortName = GetStr(r, "rsrc_short_name"),
                 ResourceName = GetStr(r, "rsrc_name"),
                 ResourceType = GetStr(r, "rsrc_type"),
+                CalendarId = GetNullableInt(r, "clndr_id"),
                 MaxQuantityPerHour = GetNullableDouble(r, "max_qty_per_hr"),
                 CostQuantityLinkFlag = GetStr(r, "cost_qty_link_flag"),
             });
