@@ -136,6 +136,14 @@ public class DcmaAndPresetTests
         Assert.False(report.OverallPass);
         Assert.Equal(new[] { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11 }, report.Metrics.Where(m => !m.Passed).Select(m => m.Number));
         Assert.True(new DcmaEngine().Analyze(Parse(Clean())).OverallPass);
+
+        // CPLI = (critical path length + critical float) / length: 100 days of critical work, 10 days ahead or behind
+        foreach (var (criticalFloat, cpli) in new[] { ("80", 1.1), ("-80", 0.9) })
+        {
+            var metric = new DcmaEngine().Analyze(Parse(Clean().Replace(Header(), Header(criticalFloat: criticalFloat)))).Metrics[12];
+            Assert.Equal(cpli, metric.MeasuredValue);
+            Assert.Equal(cpli > 1, metric.Passed);
+        }
     }
 
     [Fact]

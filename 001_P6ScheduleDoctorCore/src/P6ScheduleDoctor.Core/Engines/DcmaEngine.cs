@@ -336,7 +336,7 @@ namespace P6ScheduleDoctor.Core.Engines
             var projectCriticalFloat = project?.CriticalFloat ?? 0;
 
             bool cpliApproximate = project == null || project.CriticalFloat == null;
-            double cpli = totalCritDur > 0 ? totalCritDur / (totalCritDur + Math.Abs(projectCriticalFloat / projHpd)) : 1.0;
+            double cpli = totalCritDur > 0 ? (totalCritDur + projectCriticalFloat / projHpd) / totalCritDur : 1.0;
 
             if (double.IsNaN(cpli) || double.IsInfinity(cpli)) cpli = 1.0;
 
