@@ -220,13 +220,15 @@ public class ComparisonAndTrendTests
     {
         var folder = NewFolder();
         var earlier = Write(Clean(), folder, "march.xer");
-        var later = Write(Header(dataDate: "2026-04-01 08:00") + Table("TASK", TaskFields, Task(1, "A1"), Task(2, "A1"))
+        // April holds a task of a second project too, left out of the first project's snapshot
+        var later = Write(Header(dataDate: "2026-04-01 08:00") + Table("TASK", TaskFields, Task(1, "A1"), Task(2, "A1"), Task(50, "B1").Replace("50|1|", "50|2|"))
             + Rels(Rel(1, 1, 2, lagHours: -8)), folder, "april.xer");
 
         Assert.Throws<ArgumentException>(() => new TrendEngine().Analyze(new[] { earlier }));
         var report = new TrendEngine().Analyze(new[] { later, earlier });
 
         Assert.Equal(new[] { "march.xer", "april.xer" }, report.Snapshots.Select(s => s.FileName));
+        Assert.Equal(new[] { 21, 2 }, report.Snapshots.Select(s => s.TotalActivities));
         Assert.Equal(TrendDirection.Deteriorating, report.OverallDirection);
         Assert.Contains(report.Alerts, a => a.Metric == "HealthScore" && a.Severity == AlertSeverity.Critical);
         Assert.Contains(report.Alerts, a => a.Metric == "NegativeLags");

@@ -51,12 +51,13 @@ public class TrendEngine
             var project = projectId == null
                 ? x.Projects.FirstOrDefault()
                 : x.Projects.FirstOrDefault(p => p.ProjectId == projectId.Value);
-            var health = healthEngine.Analyze(x, projectId);
-            var dcma = dcmaEngine.Analyze(x, projectId);
+            var scopeId = projectId ?? project?.ProjectId;
+            var health = healthEngine.Analyze(x, scopeId);
+            var dcma = dcmaEngine.Analyze(x, scopeId);
 
             // Filter activities/relationships for snapshot metrics
-            var activities = projectId == null ? x.Activities.ToList() : x.Activities.Where(a => a.ProjectId == projectId.Value).ToList();
-            var relationships = projectId == null ? x.Relationships.ToList() : x.Relationships.Where(r => r.ProjectId == projectId.Value).ToList();
+            var activities = scopeId == null ? x.Activities.ToList() : x.Activities.Where(a => a.ProjectId == scopeId.Value).ToList();
+            var relationships = scopeId == null ? x.Relationships.ToList() : x.Relationships.Where(r => r.ProjectId == scopeId.Value).ToList();
 
             double projHours = x.ProjectHoursPerDay;
             double highFloatHours = 44 * projHours; // DCMA metric: 44 work days threshold
