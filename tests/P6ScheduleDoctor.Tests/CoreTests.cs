@@ -191,6 +191,21 @@ public class EvaTests
         Assert.Equal(80, byDuration.Summary.BAC);
         Assert.Equal(EvaConfidence.Approximate, byDuration.Confidence);
     }
+
+    [Fact]
+    public void Eva_TimePhasesPlannedValueAndSeesASpentBudget()
+    {
+        // Finished early: half its value is planned by the data date, all of it earned
+        var early = new EvaEngine().Analyze(Parse(Header(dataDate: "2026-03-06 08:00") + Table("TASK", TaskFields,
+            Task(1, "A1", "TK_Complete", pct: 100, baselineStart: "2026-03-01 08:00", baselineEnd: "2026-03-11 08:00", remain: 0, cost: 1000))));
+        Assert.Equal(500, early.Summary.PV, 3);
+        Assert.Equal(2.0, early.Summary.SPI, 3);
+
+        // The whole budget spent with three quarters of the work left
+        var spent = new EvaEngine().Analyze(Progress(cost: 1000, actCost: 1200));
+        Assert.Equal(double.PositiveInfinity, spent.Summary.TCPI);
+        Assert.Contains("very difficult", spent.Assessment.TcpiNarrative);
+    }
 }
 
 public class ComparisonAndTrendTests

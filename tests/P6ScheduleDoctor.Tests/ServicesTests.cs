@@ -72,6 +72,13 @@ public class ReportTests
             Assert.Contains("Schedule Cleanser", wb.Worksheets.Select(w => w.Name));
             Assert.Contains("Comparison", wb.Worksheets.Select(w => w.Name));
         }
+
+        // The whole budget spent with work left: TCPI is out of reach
+        var spent = Path.Combine(_folder, "spent.xlsx");
+        var overBudget = new EvaEngine().Analyze(Parse(Header() + Table("TASK", TaskFields, Task(1, "A1", "TK_Active", pct: 25, cost: 1000, actCost: 1200))));
+        new ExcelReportGenerator().Generate(spent, _xer, _health, _dcma, eva: overBudget);
+        using (var wb = new XLWorkbook(spent))
+            Assert.Equal("Challenging", wb.Worksheet("EVA").RowsUsed().Single(r => r.Cell(1).GetString().Contains("TCPI")).Cell(3).GetString());
     }
 
     [Theory]

@@ -545,7 +545,7 @@ public class ExcelReportGenerator
         {
             var bg = row % 2 == 0 ? XLColor.White : XLColor.FromHtml("#F8F9FA");
             ws.Cell(row, 1).Value = name;
-            ws.Cell(row, 2).Value = val;
+            ws.Cell(row, 2).Value = double.IsInfinity(val) ? val.ToString() : val; // TCPI once the budget is spent
             ws.Cell(row, 2).Style.NumberFormat.Format = fmt == "N0" ? "#,##0" : "0.000";
             ws.Cell(row, 3).Value = status;
 

@@ -201,9 +201,9 @@ public class EvaEngine
             return 0;
         }
 
-        if (act.IsComplete)
+        if (act.IsComplete && dataDate >= plannedFinish.Value)
         {
-            return bac; // Completed work was fully planned
+            return bac; // Completed work was fully planned by its planned finish
         }
 
         if (dataDate >= plannedFinish.Value)
@@ -272,8 +272,8 @@ public class EvaEngine
             ? (summary.BAC - summary.EV) / remainingBac 
             : double.PositiveInfinity;
         
-        // Handle infinite/NaN TCPI
-        if (double.IsNaN(summary.TCPI) || double.IsInfinity(summary.TCPI))
+        // Handle NaN TCPI; an infinite one (budget already spent) stays, as no CPI can reach it
+        if (double.IsNaN(summary.TCPI))
             summary.TCPI = 0;
 
         // Percentages
