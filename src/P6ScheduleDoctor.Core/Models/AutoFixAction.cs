@@ -1,4 +1,6 @@
-using System;using System.Collections.Generic;namespace P6ScheduleDoctor.Core.Models
+using System.Collections.Generic;
+
+namespace P6ScheduleDoctor.Core.Models
 {
     /// <summary>
     /// Describes one automatic fix and the outcome of applying it.

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.IO;using System.Linq;namespace P6ScheduleDoctor.Core.Models
+using System.IO;
+using System.Linq;
+
+namespace P6ScheduleDoctor.Core.Models
 {
     /// <summary>
     /// Root container for parsed XER file data. Contains all parsed tables

@@ -1,4 +1,6 @@
-using System;using System.Collections.Generic;namespace P6ScheduleDoctor.Core.Models
+using System.Collections.Generic;
+
+namespace P6ScheduleDoctor.Core.Models
 {
     /// <summary>
     /// Maps to the PROJPCAT (or POBS) table in XER files.

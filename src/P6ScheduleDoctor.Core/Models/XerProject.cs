@@ -1,4 +1,6 @@
-using System;using System.Collections.Generic;namespace P6ScheduleDoctor.Core.Models
+using System;
+
+namespace P6ScheduleDoctor.Core.Models
 {
     /// <summary>
     /// Maps to the PROJECT table in XER files.

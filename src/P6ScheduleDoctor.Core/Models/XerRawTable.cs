@@ -1,4 +1,6 @@
-using System;using System.Collections.Generic;namespace P6ScheduleDoctor.Core.Models
+using System.Collections.Generic;
+
+namespace P6ScheduleDoctor.Core.Models
 {
     /// <summary>
     /// One table of an XER file as read: its name, its field names (%F) and its rows (%R).

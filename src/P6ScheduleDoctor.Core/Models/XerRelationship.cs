@@ -1,5 +1,4 @@
-using System.IO;using System.Linq;using System.Text;using System.Text.RegularExpressions;
-using System.Threading;using System.Threading.Tasks;namespace P6ScheduleDoctor.Core.Models
+namespace P6ScheduleDoctor.Core.Models
 {
     /// <summary>
     /// Maps to the TASKPRED table in XER files.

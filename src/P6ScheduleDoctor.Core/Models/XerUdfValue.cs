@@ -1,4 +1,4 @@
-using System;using System.Collections.Generic;namespace P6ScheduleDoctor.Core.Models
+namespace P6ScheduleDoctor.Core.Models
 {
     /// <summary>
     /// Associates a UDF value with a specific activity.

@@ -1,4 +1,4 @@
-using System;using System.Collections.Generic;namespace P6ScheduleDoctor.Core.Models
+namespace P6ScheduleDoctor.Core.Models
 {
     /// <summary>
     /// Maps to the PROJWBS table in XER files.
