@@ -200,7 +200,7 @@ public class AutoFixEngine
     using (var hashStream = File.OpenRead(inputPath))
       inputHash = BitConverter.ToString(sha.ComputeHash(hashStream)).Replace("-", "").ToLowerInvariant();
 
-    // H3: Detect source encoding for round-trip preservation
+    // Detect source encoding for round-trip preservation
     var encoding = XerParser.DetectEncoding(inputPath);
 
     // Use pre-parsed XER or parse now (avoids double-parse when caller provides it)

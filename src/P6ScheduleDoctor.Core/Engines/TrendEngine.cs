@@ -39,10 +39,8 @@ public class TrendEngine
             AppLogger.Warn($"Trend: multiple project names detected across snapshots: {string.Join(", ", projectNames)}. Consider using projectId parameter for precise matching.");
         }
 
-        // Use quiet engines for repeated batch comparison
-        var healthEngine = new HealthScoreEngine(null);
-        // Pass already-parsed XerFile objects directly instead of re-parsing from temp files
-        var dcmaEngine = new DcmaEngine(null);
+        var healthEngine = new HealthScoreEngine();
+        var dcmaEngine = new DcmaEngine();
 
         var snapshots = new List<TrendSnapshot>();
 

@@ -6,7 +6,7 @@ namespace P6ScheduleDoctor.Core.Localization
 {
     public static class Lang
     {
-        static System.Collections.Generic.Dictionary<string, string> BuildArabic() => new System.Collections.Generic.Dictionary<string, string> {
+        static Dictionary<string, string> BuildArabic() => new Dictionary<string, string> {
             ["app.name"] = "P6 طبيب الجدول الزمني",
             ["app.version"] = "الإصدار 1.2 الاحترافي",
             ["app.tagline"] = "أداة تحليل الجدول الزمني لـ Oracle Primavera P6",
@@ -96,7 +96,7 @@ namespace P6ScheduleDoctor.Core.Localization
             ["eva.sv_pct"] = "انحراف الجدول الزمني %", ["eva.cv_pct"] = "انحراف التكلفة %",
             ["fix.dup_rels"] = "إزالة العلاقات المكررة",
         };
-        static System.Collections.Generic.Dictionary<string, string> BuildGerman() => new System.Collections.Generic.Dictionary<string, string> {
+        static Dictionary<string, string> BuildGerman() => new Dictionary<string, string> {
             ["app.name"] = "P6 Terminplan-Doktor",
             ["app.version"] = "v1.2 Professional",
             ["app.tagline"] = "Professionelles Terminplananalyse-Tool für Oracle Primavera P6",
@@ -185,7 +185,7 @@ namespace P6ScheduleDoctor.Core.Localization
             ["eva.sv_pct"] = "Terminabweichung %", ["eva.cv_pct"] = "Kostenabweichung %",
             ["fix.dup_rels"] = "Doppelte Beziehungen entfernen",
         };
-        static System.Collections.Generic.Dictionary<string, string> BuildEnglish() => new System.Collections.Generic.Dictionary<string, string> {
+        static Dictionary<string, string> BuildEnglish() => new Dictionary<string, string> {
             ["app.name"] = "P6 Schedule Doctor",
             ["app.version"] = "v1.2 Professional",
             ["app.tagline"] = "Professional Schedule Analysis Tool for Oracle Primavera P6",
@@ -274,7 +274,7 @@ namespace P6ScheduleDoctor.Core.Localization
             ["eva.sv_pct"] = "Schedule Variance %", ["eva.cv_pct"] = "Cost Variance %",
             ["fix.dup_rels"] = "Remove Duplicate Relationships",
         };
-        static System.Collections.Generic.Dictionary<string, string> BuildSpanish() => new System.Collections.Generic.Dictionary<string, string> {
+        static Dictionary<string, string> BuildSpanish() => new Dictionary<string, string> {
             ["app.name"] = "P6 Doctor de Cronograma",
             ["app.version"] = "v1.2 Profesional",
             ["app.tagline"] = "Herramienta Profesional de Análisis de Cronogramas para Oracle Primavera P6",
@@ -363,7 +363,7 @@ namespace P6ScheduleDoctor.Core.Localization
             ["eva.sv_pct"] = "Variación del Cronograma %", ["eva.cv_pct"] = "Variación del Costo %",
             ["fix.dup_rels"] = "Eliminar Relaciones Duplicadas",
         };
-        static System.Collections.Generic.Dictionary<string, string> BuildFrench() => new System.Collections.Generic.Dictionary<string, string> {
+        static Dictionary<string, string> BuildFrench() => new Dictionary<string, string> {
             ["app.name"] = "P6 Docteur de Planning",
             ["app.version"] = "v1.2 Professionnel",
             ["app.tagline"] = "Outil professionnel d'analyse de planning pour Oracle Primavera P6",
@@ -452,7 +452,7 @@ namespace P6ScheduleDoctor.Core.Localization
             ["eva.sv_pct"] = "Écart de délai %", ["eva.cv_pct"] = "Écart de coût %",
             ["fix.dup_rels"] = "Supprimer les relations en double",
         };
-        static System.Collections.Generic.Dictionary<string, string> BuildJapanese() => new System.Collections.Generic.Dictionary<string, string> {
+        static Dictionary<string, string> BuildJapanese() => new Dictionary<string, string> {
             ["app.name"] = "P6 スケジュールドクター",
             ["app.version"] = "v1.2 プロフェッショナル",
             ["app.tagline"] = "Oracle Primavera P6 用プロフェッショナルスケジュール分析ツール",
@@ -542,15 +542,15 @@ namespace P6ScheduleDoctor.Core.Localization
             ["fix.dup_rels"] = "重複リレーション削除",
         };
 
-        static readonly System.Collections.Generic.Dictionary<string, System.Collections.Generic.Dictionary<string, string>> _all =
-            new System.Collections.Generic.Dictionary<string, System.Collections.Generic.Dictionary<string, string>>
+        static readonly Dictionary<string, Dictionary<string, string>> _all =
+            new Dictionary<string, Dictionary<string, string>>
             {
                 ["en"] = BuildEnglish(), ["ar"] = BuildArabic(), ["de"] = BuildGerman(),
                 ["ja"] = BuildJapanese(), ["fr"] = BuildFrench(), ["es"] = BuildSpanish()
             };
 
         static string _current = "en";
-        static System.Collections.Generic.Dictionary<string, string> _cache = _all["en"];
+        static Dictionary<string, string> _cache = _all["en"];
 
         public static string Current => _current;
         public static bool IsRtl => _current == "ar";

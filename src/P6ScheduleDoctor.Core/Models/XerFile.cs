@@ -107,7 +107,7 @@ namespace P6ScheduleDoctor.Core.Models
         /// <summary>User-defined field values assigned to activities.</summary>
         public List<XerUdfValue> UdfValues { get; set; } = new List<XerUdfValue>();
 
-        /// <summary>Schedule Option Configurations per WBS level.</summary>
+        /// <summary>Project category (PROJPCAT) or POBS rows.</summary>
         public List<XerPobs> PobsEntries { get; set; } = new List<XerPobs>();
 
         /// <summary>Risk type definitions for qualitative and quantitative risk.</summary>

@@ -111,17 +111,17 @@ public class XerParser
     /// </summary>
     public XerFile ParseContent(string content, string virtualPath = "memory.xer")
     {
-        var tempInfo = Path.GetTempFileName();
+        var tempPath = Path.GetTempFileName();
         try
         {
-            File.WriteAllText(tempInfo, content);
-            var result = Parse(tempInfo);
+            File.WriteAllText(tempPath, content);
+            var result = Parse(tempPath);
             result.FilePath = virtualPath;
             return result;
         }
         finally
         {
-            if (File.Exists(tempInfo)) File.Delete(tempInfo);
+            if (File.Exists(tempPath)) File.Delete(tempPath);
         }
     }
 
