@@ -25,18 +25,18 @@ public class EvidencePackGenerator
             // 2. Copy repaired XER (if exists)
             if (repairedXerPath != null && File.Exists(repairedXerPath))
             {
-                string reprPath = Path.Combine(tempDir, originalName + "_REPAIRED.xer");
-                File.Copy(repairedXerPath, reprPath, true);
+                string repairedPath = Path.Combine(tempDir, originalName + "_REPAIRED.xer");
+                File.Copy(repairedXerPath, repairedPath, true);
             }
 
             // 3. Generate reports (best-effort — skip if generator fails)
             string pdfPath = Path.Combine(tempDir, originalName + "_Report.pdf");
             string xlsxPath = Path.Combine(tempDir, originalName + "_Report.xlsx");
-            string htmlPath2 = Path.Combine(tempDir, originalName + "_Report.html");
+            string htmlPath = Path.Combine(tempDir, originalName + "_Report.html");
 
             TryGenerate(() => new PdfReportGenerator().Generate(pdfPath, xer, health, dcma, null, autoFix));
             TryGenerate(() => new ExcelReportGenerator().Generate(xlsxPath, xer, health, dcma, null, null, autoFix));
-            TryGenerate(() => new HtmlReportGenerator().Generate(htmlPath2, xer, health, dcma, null, autoFix));
+            TryGenerate(() => new HtmlReportGenerator().Generate(htmlPath, xer, health, dcma, null, autoFix));
 
             // 4. Change log (from auto-fix)
             if (autoFix != null && autoFix.Details.Count > 0)
@@ -58,7 +58,7 @@ public class EvidencePackGenerator
             System.IO.Compression.ZipFile.CreateFromDirectory(tempDir, outputPath,
                 System.IO.Compression.CompressionLevel.Optimal, false);
 
-            AppLogger.FileOp("EvidencePack", outputPath, new System.IO.FileInfo(outputPath).Length);
+            AppLogger.FileOp("EvidencePack", outputPath, new FileInfo(outputPath).Length);
             return outputPath;
         }
         finally

@@ -525,7 +525,7 @@ public class ExcelReportGenerator
         }
         row++;
 
-        var rows2 = new (string Name, double Val, string Fmt, string Status)[]
+        var summaryRows = new (string Name, double Val, string Fmt, string Status)[]
         {
             ("Budget at Completion (BAC)", eva.Summary.BAC, "N0", ""),
             ("Planned Value (PV)", eva.Summary.PV, "N0", ""),
@@ -541,9 +541,9 @@ public class ExcelReportGenerator
             ("To-Complete Perf. Index (TCPI)", eva.Summary.TCPI, "F3", eva.Summary.TCPI <= 1 ? "Achievable" : "Challenging"),
         };
 
-        foreach (var (name, val, fmt, status) in rows2)
+        foreach (var (name, val, fmt, status) in summaryRows)
         {
-            var bg = row % 2 == 0 ? XLColor.White : XLColor.FromHtml("#F8F9FA");
+            var bg = row % 2 == 0 ? XLColor.White : LightBg;
             ws.Cell(row, 1).Value = name;
             ws.Cell(row, 2).Value = double.IsInfinity(val) ? val.ToString() : val; // TCPI once the budget is spent
             ws.Cell(row, 2).Style.NumberFormat.Format = fmt == "N0" ? "#,##0" : "0.000";

@@ -14,7 +14,7 @@ public class HtmlReportGenerator
 
         sb.AppendLine("<!DOCTYPE html>");
         sb.AppendLine("<html lang=\"en\"><head><meta charset=\"UTF-8\">");
-        sb.AppendLine($"<meta name=\"viewport\" content=\"width=device-width,initial-scale=1\">");
+        sb.AppendLine("<meta name=\"viewport\" content=\"width=device-width,initial-scale=1\">");
         sb.AppendLine($"<title>P6 Schedule Doctor — {Esc(proj?.ProjectShortName ?? xer.FileName)}</title>");
         sb.AppendLine("<style>");
         sb.AppendLine(EmbeddedCss());
@@ -79,10 +79,10 @@ public class HtmlReportGenerator
         foreach (var m in dcma.Metrics)
         {
             var thrSym = m.ThresholdDirection == "min" ? "&ge;" : "&le;";
-            var thrClass = m.IsApproximate ? " <span title=\"Approximate — based on estimated data\">≈</span>" : "";
+            var approxMark = m.IsApproximate ? " <span title=\"Approximate — based on estimated data\">≈</span>" : "";
             sb.AppendLine($"<tr class=\"{(m.Passed ? "pass" : "critical")}\">");
-            sb.AppendLine($"<td><b>{m.Number}</b></td><td>{Esc(m.Name)}{thrClass}</td>");
-            sb.AppendLine($"<td class=\"status-{(m.Passed ? "pass" : "fail")}\">{m.Result}{thrClass}</td>");
+            sb.AppendLine($"<td><b>{m.Number}</b></td><td>{Esc(m.Name)}{approxMark}</td>");
+            sb.AppendLine($"<td class=\"status-{(m.Passed ? "pass" : "fail")}\">{m.Result}{approxMark}</td>");
             sb.AppendLine($"<td class=\"num\"><b>{m.FormattedValue}</b></td>");
             sb.AppendLine($"<td class=\"num muted\">{thrSym} {m.FormattedThreshold}</td>");
             sb.AppendLine($"<td class=\"num\">{m.AffectedCount}</td></tr>");

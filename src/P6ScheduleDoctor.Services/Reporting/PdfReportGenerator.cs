@@ -614,7 +614,7 @@ namespace P6ScheduleDoctor.Services.Reporting
         private string ScoreColor(int s)
         {
             if (s >= 90) return Success;
-            if (s >= 75) return "#28A745";
+            if (s >= 75) return Success;
             if (s >= 60) return Warning;
             if (s >= 40) return "#FD7E14";
             return Danger;
